@@ -1,0 +1,38 @@
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using com.jalvetix.LauncherExecuter;
+using Xunit;
+
+public class GameStartTests
+{
+    const string GameString = "H1=MTAuMC4wLjU=&H2=NzAwMQ=="; // 10.0.0.5, 7001
+    const string Settings = "[JALVETIX]\nlauncher_file=game.sh\nconfig_file=game.cfg\nsafemode_file=safe.cfg\n";
+    const string ConfigText = "name = test\nchannelserverip = 0.0.0.0\nchannelserverport = 1\nlast = line\n";
+
+    [Theory]
+    [InlineData("game.cfg")]
+    [InlineData("safe.cfg")]
+    public void FinishWebWritesTheServerIntoTheConfigAndStartsTheGame(string configFile)
+    {
+        using (Launcher launcher = new Launcher(Settings))
+        {
+            string recorded = launcher.File("args.txt");
+            File.WriteAllText(launcher.File("game.sh"), "#!/bin/sh\necho \"$@\" > " + recorded + "\n");
+            // Mono takes a Unix mode in the attributes' high bits: rwxr-xr-x
+            File.SetAttributes(launcher.File("game.sh"), (FileAttributes)unchecked((int)0x80000000 | (0x1ED << 16)));
+            File.WriteAllText(launcher.File(configFile), ConfigText);
+            MainForm form = launcher.Form(GameString);
+
+            WebBrowserNavigatingEventArgs e = new WebBrowserNavigatingEventArgs(new System.Uri("xlauncher:launcher:finishWeb"), null);
+            typeof(MainForm).GetMethod("WebBrowserNavigating", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, e });
+
+            Assert.True(e.Cancel);
+            Assert.Equal(new[] { "name = test", "channelserverip = 10.0.0.5", "channelserverport = 7001", "last = line" },
+                File.ReadAllLines(launcher.File(configFile)));
+            for (int i = 0; i < 100 && !(File.Exists(recorded) && new FileInfo(recorded).Length > 0); i++) Thread.Sleep(50);
+            Assert.Equal(GameString + "\n", File.ReadAllText(recorded));
+        }
+    }
+}
