@@ -31,11 +31,12 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     int inSection = 0;
     FILE *f;
 
+    if (def == NULL) def = "";
     snprintf(path, sizeof path, "%s", filePath);
     for (s = path; *s; s++)
         if (*s == '\\') *s = '/';
     f = fopen(path, "r");
-    if (f == NULL) return copy_out(def ? def : "", ret, size);
+    if (f == NULL) return copy_out(def, ret, size);
     while (fgets(line, sizeof line, f) != NULL) {
         s = trim(line);
         if (*s == '[') {
@@ -51,5 +52,5 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
         }
     }
     fclose(f);
-    return copy_out(def ? def : "", ret, size);
+    return copy_out(def, ret, size);
 }

@@ -23,6 +23,7 @@ class Launcher : IDisposable
         Url = "http://127.0.0.1:" + port + "/remote.ini";
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         listener.Start();
+        byte[] body = Encoding.ASCII.GetBytes(remoteIni);
         new Thread(() =>
         {
             try
@@ -30,7 +31,6 @@ class Launcher : IDisposable
                 while (true)
                 {
                     HttpListenerResponse response = listener.GetContext().Response;
-                    byte[] body = Encoding.ASCII.GetBytes(remoteIni);
                     response.StatusCode = status;
                     response.OutputStream.Write(body, 0, body.Length);
                     response.Close();
