@@ -36,7 +36,7 @@ namespace com.jalvetix.LauncherExecuter
 		{
 			StringBuilder tmp = new StringBuilder(1000);
 
-			GetPrivateProfileString(SECTION, "ini_url", "http://download.example/xlauncher/real/launcher2.ini", tmp, 1000, this.IniFileName);
+			GetPrivateProfileString(SECTION, "ini_url", "https://download.example/xlauncher/real/launcher2.ini", tmp, 1000, this.IniFileName);
 			this.IniUrl = tmp.ToString();
 
 			GetPrivateProfileString(SECTION, "err_msg3", ERROR3, tmp, 1000, this.IniFileName);

@@ -154,17 +154,21 @@ namespace com.jalvetix.LauncherExecuter
             }
             catch {}
 
+            // Only pages of the login site may call the launcher
+            if (scheme == null && e.Url.Scheme.StartsWith("http"))
+                contentBrowser.ObjectForScripting = e.Url.Host.Equals(new Uri(this.remoteConfig.LoginUrl).Host, StringComparison.OrdinalIgnoreCase) ? this : null;
+
             // for scheme
           if (scheme == null || scheme == "file")
                 return;
 
             e.Cancel = true;
 
-            if (scheme.Equals("xlauncher") && parameter != null && parameter.Length >= 3)
+            if (scheme.Equals("xlauncher") && parameter != null && parameter.Length >= 3 && contentBrowser.ObjectForScripting != null)
             {
                 String action = parameter[2];
 
-                if (action.Equals("getPing"))
+                if (action.Equals("getPing") && parameter.Length >= 5)
                 {
                     int pingId = 0;
                     Int32.TryParse(parameter[4], out pingId);

@@ -45,16 +45,19 @@ namespace com.jalvetix.LauncherExecuter
 			// Write bytestream to ini buffer
 			byte[] bytebuffer= new byte[8192];
 			string tmpString=null;
+			Decoder decoder = Encoding.UTF8.GetDecoder();
+			char[] charbuffer = new char[Encoding.UTF8.GetMaxCharCount(bytebuffer.Length)];
 			int count=0;
 			do
 			{
 				count=instream.Read(bytebuffer, 0, bytebuffer.Length);
 				if(count!=0)
 				{
-					tmpString = System.Text.Encoding.ASCII.GetString(bytebuffer, 0, count);
+					tmpString = new String(charbuffer, 0, decoder.GetChars(bytebuffer, 0, count, charbuffer, 0));
 					inifile.Append(tmpString);
 				}
 			}while(count>0);
+			instream.Close();
 
 			// Ini buffer write in local ini file.
 			this.writeIni(inifile.ToString());
@@ -73,7 +76,7 @@ namespace com.jalvetix.LauncherExecuter
 			GetPrivateProfileString(SECTION, "Width", "800", tmp, 1000, this.IniFileName);
 			this.Width = Convert.ToInt32(tmp.ToString());
 
-			GetPrivateProfileString(SECTION, "login_url", "http://login.example/idc_C_R2.html?P1=C_R2", tmp, 1000, this.IniFileName);
+			GetPrivateProfileString(SECTION, "login_url", "https://login.example/idc_C_R2.html?P1=C_R2", tmp, 1000, this.IniFileName);
 			this.LoginUrl = tmp.ToString();
 
 			GetPrivateProfileString(SECTION, "launcher_file", "R2.exe", tmp, 1000, this.IniFileName);

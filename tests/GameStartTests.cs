@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using com.jalvetix.LauncherExecuter;
@@ -25,14 +24,37 @@ public class GameStartTests
             File.WriteAllText(launcher.File(configFile), ConfigText);
             MainForm form = launcher.Form(GameString);
 
-            WebBrowserNavigatingEventArgs e = new WebBrowserNavigatingEventArgs(new System.Uri("xlauncher:launcher:finishWeb"), null);
-            typeof(MainForm).GetMethod("WebBrowserNavigating", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, e });
-
-            Assert.True(e.Cancel);
+            Assert.True(Navigate(form, "xlauncher:launcher:finishWeb").Cancel);
             Assert.Equal(new[] { "name = test", "channelserverip = 10.0.0.5", "channelserverport = 7001", "last = line" },
                 File.ReadAllLines(launcher.File(configFile)));
             for (int i = 0; i < 100 && !(File.Exists(recorded) && new FileInfo(recorded).Length > 0); i++) Thread.Sleep(50);
             Assert.Equal(GameString + "\n", File.ReadAllText(recorded));
         }
+    }
+
+    [Fact]
+    public void PagesOfOtherSitesCannotDriveTheLauncher()
+    {
+        using (Launcher launcher = new Launcher(Settings + "login_url=https://login.example/index.html\n"))
+        {
+            File.WriteAllText(launcher.File("game.cfg"), ConfigText);
+            MainForm form = launcher.Form(GameString);
+            WebBrowser browser = (WebBrowser)form.Controls[0];
+
+            Assert.False(Navigate(form, "http://other.example/page.html").Cancel);
+            Assert.Null(browser.ObjectForScripting);
+            Assert.True(Navigate(form, "xlauncher:launcher:finishWeb").Cancel);
+            Assert.Equal(ConfigText, File.ReadAllText(launcher.File("game.cfg")));
+
+            Navigate(form, "https://LOGIN.example/next.html");
+            Assert.Same(form, browser.ObjectForScripting);
+        }
+    }
+
+    static WebBrowserNavigatingEventArgs Navigate(MainForm form, string url)
+    {
+        WebBrowserNavigatingEventArgs e = new WebBrowserNavigatingEventArgs(new System.Uri(url), null);
+        Launcher.Call(form, "WebBrowserNavigating", null, e);
+        return e;
     }
 }

@@ -23,7 +23,7 @@ class Launcher : IDisposable
         Url = "http://127.0.0.1:" + port + "/remote.ini";
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         listener.Start();
-        byte[] body = Encoding.ASCII.GetBytes(remoteIni);
+        byte[] body = Encoding.UTF8.GetBytes(remoteIni);
         new Thread(() =>
         {
             try
@@ -48,10 +48,17 @@ class Launcher : IDisposable
     {
         MainForm form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
         typeof(Form).GetConstructor(Type.EmptyTypes).Invoke(form, null);
+        Call(form, "InitializeComponent");
         Set(form, "config", new Config(Folder));
         Set(form, "remoteConfig", RemoteConfig());
         Set(form, "gameString", gameString);
+        Call(form, "MainForm_Load", null, EventArgs.Empty);
         return form;
+    }
+
+    public static void Call(MainForm form, string method, params object[] args)
+    {
+        typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
     }
 
     static void Set(object target, string field, object value)

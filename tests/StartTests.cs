@@ -6,7 +6,7 @@ using Xunit;
 
 public class StartTests
 {
-    const string Settings = "[jalvetix]\r\n TITLE = Test Launcher \r\nmenu_bar=false\r\nHeight=300\r\nwidth=400\r\n" +
+    const string Settings = "[jalvetix]\r\n TITLE = Tést Launcher \r\nmenu_bar=false\r\nHeight=300\r\nwidth=400\r\n" +
         "login_url=http://127.0.0.1/login.html\r\nlauncher_file=game.exe\r\nconfig_file=game.cfg\r\nsafemode_file=safe.cfg\r\n";
 
     [Fact]
@@ -15,7 +15,7 @@ public class StartTests
         using (Launcher launcher = new Launcher(Settings))
         {
             Config defaults = new Config(launcher.Folder);
-            Assert.Equal("http://download.example/xlauncher/real/launcher2.ini", defaults.IniUrl);
+            Assert.Equal("https://download.example/xlauncher/real/launcher2.ini", defaults.IniUrl);
             Assert.Equal(Config.ERROR3, defaults.ErrorMessage3);
             Assert.Equal(Config.ERROR4, defaults.ErrorMessage4);
 
@@ -35,7 +35,7 @@ public class StartTests
         {
             RemoteConfig remote = launcher.RemoteConfig();
             Assert.Equal(Settings, File.ReadAllText(launcher.File("remote_launcher.ini")));
-            Assert.Equal("Test Launcher", remote.Title);
+            Assert.Equal("Tést Launcher", remote.Title);
             Assert.False(remote.MenuBar);
             Assert.Equal(300, remote.Height);
             Assert.Equal(400, remote.Width);
