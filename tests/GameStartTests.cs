@@ -17,10 +17,7 @@ public class GameStartTests
     {
         using (Launcher launcher = new Launcher(Settings))
         {
-            string recorded = launcher.File("args.txt");
-            File.WriteAllText(launcher.File("game.sh"), "#!/bin/sh\necho \"$@\" > " + recorded + "\n");
-            // Mono takes a Unix mode in the attributes' high bits: rwxr-xr-x
-            File.SetAttributes(launcher.File("game.sh"), (FileAttributes)unchecked((int)0x80000000 | (0x1ED << 16)));
+            string recorded = WriteGame(launcher);
             File.WriteAllText(launcher.File(configFile), ConfigText);
             MainForm form = launcher.Form(GameString);
 
@@ -37,6 +34,7 @@ public class GameStartTests
     {
         using (Launcher launcher = new Launcher(Settings + "login_url=https://login.example/index.html\n"))
         {
+            WriteGame(launcher);
             File.WriteAllText(launcher.File("game.cfg"), ConfigText);
             MainForm form = launcher.Form(GameString);
             WebBrowser browser = (WebBrowser)form.Controls[0];
@@ -49,6 +47,16 @@ public class GameStartTests
             Navigate(form, "https://LOGIN.example/next.html");
             Assert.Same(form, browser.ObjectForScripting);
         }
+    }
+
+    // game.sh records the arguments it is started with in args.txt
+    static string WriteGame(Launcher launcher)
+    {
+        string recorded = launcher.File("args.txt");
+        File.WriteAllText(launcher.File("game.sh"), "#!/bin/sh\necho \"$@\" > " + recorded + "\n");
+        // Mono takes a Unix mode in the attributes' high bits: rwxr-xr-x
+        File.SetAttributes(launcher.File("game.sh"), (FileAttributes)unchecked((int)0x80000000 | (0x1ED << 16)));
+        return recorded;
     }
 
     static WebBrowserNavigatingEventArgs Navigate(MainForm form, string url)
