@@ -90,7 +90,7 @@ namespace com.jalvetix.LauncherExecuter
                 {
                     if (this.remoteConfig.LauncherFileName != "" && File.Exists(remoteConfig.LauncherFileName))
                     {
-                        Process process = Process.Start(remoteConfig.LauncherFileName, myArgs);
+                        Process.Start(remoteConfig.LauncherFileName, myArgs);
                     }
                     else
                     {
