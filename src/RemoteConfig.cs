@@ -19,7 +19,7 @@ namespace com.jalvetix.LauncherExecuter
 		public String Title;
 		public String ExecPath;
 		public String IniFileName;
-		public String RemoteIniFileName;
+		public String RemoteIniUrl;
 		public String baseConfigFileName;
 		public String safeConfigFileName;
 		public bool MenuBar;
@@ -29,7 +29,7 @@ namespace com.jalvetix.LauncherExecuter
 		{
 			this.ExecPath = ExecPath;
 			this.IniFileName = ExecPath + "\\" + INI_FILE;
-			this.RemoteIniFileName = IniUrl;
+			this.RemoteIniUrl = IniUrl;
 			this.init();
 		}
 
@@ -37,7 +37,7 @@ namespace com.jalvetix.LauncherExecuter
 		private void init()
 		{
 			// Get ini file
-			Stream instream = ((HttpWebResponse)((HttpWebRequest)WebRequest.Create(this.RemoteIniFileName)).GetResponse()).GetResponseStream();
+			Stream instream = ((HttpWebResponse)((HttpWebRequest)WebRequest.Create(this.RemoteIniUrl)).GetResponse()).GetResponseStream();
 
 			//ini file buffer
 			StringBuilder inifile = new StringBuilder();
