@@ -37,14 +37,13 @@ namespace com.jalvetix.LauncherExecuter
 		private void init()
 		{
 			// Get ini file
-			Stream instream = ((HttpWebResponse)((HttpWebRequest)WebRequest.Create(this.RemoteIniUrl)).GetResponse()).GetResponseStream();
+			Stream instream = ((HttpWebRequest)WebRequest.Create(this.RemoteIniUrl)).GetResponse().GetResponseStream();
 
 			//ini file buffer
 			StringBuilder inifile = new StringBuilder();
 
 			// Write bytestream to ini buffer
 			byte[] bytebuffer= new byte[8192];
-			string tmpString=null;
 			Decoder decoder = Encoding.UTF8.GetDecoder();
 			char[] charbuffer = new char[Encoding.UTF8.GetMaxCharCount(bytebuffer.Length)];
 			int count=0;
@@ -53,8 +52,7 @@ namespace com.jalvetix.LauncherExecuter
 				count=instream.Read(bytebuffer, 0, bytebuffer.Length);
 				if(count!=0)
 				{
-					tmpString = new String(charbuffer, 0, decoder.GetChars(bytebuffer, 0, count, charbuffer, 0));
-					inifile.Append(tmpString);
+					inifile.Append(charbuffer, 0, decoder.GetChars(bytebuffer, 0, count, charbuffer, 0));
 				}
 			}while(count>0);
 			instream.Close();
