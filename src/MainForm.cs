@@ -227,7 +227,7 @@ namespace com.jalvetix.LauncherExecuter
 
             foreach (String addressport in addressports)
             {
-                if (addressport.StartsWith("H1")) { serverAddress = Base64Decoding(addressport.Substring(3)); };
+                if (addressport.StartsWith("H1")) { serverAddress = Base64Decoding(addressport.Substring(3)); }
             }
 
             return serverAddress;
@@ -241,7 +241,7 @@ namespace com.jalvetix.LauncherExecuter
 
             foreach (String addressport in addressports)
             {
-                if (addressport.StartsWith("H2")) { serverPort = Base64Decoding(addressport.Substring(3)); };
+                if (addressport.StartsWith("H2")) { serverPort = Base64Decoding(addressport.Substring(3)); }
             }
 
             return serverPort;
