@@ -186,7 +186,7 @@ namespace com.jalvetix.LauncherExecuter
             }
         }
 
-        private void sendPing(int id, String url)
+        private void sendPing(int id, String host)
         {
             try
             {
@@ -201,7 +201,7 @@ namespace com.jalvetix.LauncherExecuter
                 byte[] buffer = Encoding.ASCII.GetBytes(data);
                 int timeout = 120;
                
-                PingReply reply = sender.Send(url, timeout, buffer, options);
+                PingReply reply = sender.Send(host, timeout, buffer, options);
                 if (reply.Status == IPStatus.Success)
                 {
                     this.contentBrowser.Document.InvokeScript("setPingInfo", new Object[]{ id, reply.RoundtripTime});
